@@ -19,19 +19,19 @@ namespace Tests
         readonly StringBuilder output = new StringBuilder();
         static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
 
-        public Controller(Action<string> prepareCard = null)
+        public Controller(Action<Controller> prepareCard = null, string pinsHigh = "16,52")
         {
             string repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "002_CSHARP", "card")))
                 repo = Path.GetDirectoryName(repo);
             foreach (string file in Directory.GetFiles(Path.Combine(repo, "002_CSHARP", "card")))
                 System.IO.File.Copy(file, Path.Combine(Card, Path.GetFileName(file)));
-            prepareCard?.Invoke(Card);
+            prepareCard?.Invoke(this);
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "server.dll"))
             { WorkingDirectory = Card, RedirectStandardOutput = true };
             start.Environment["NETMF_HTTP_PORT"] = Port.ToString();
             start.Environment["NETMF_ONEWIRE"] = Thermometers;
-            start.Environment["NETMF_PINS_HIGH"] = "16,52";
+            start.Environment["NETMF_PINS_HIGH"] = pinsHigh;
             start.Environment["NETMF_IMPULSE_MS"] = "450";
             Process = Process.Start(start);
             Process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -50,6 +50,8 @@ namespace Tests
 
         public string File(string name) { return System.IO.File.ReadAllText(Path.Combine(Card, "\\SD\\" + name)); }
 
+        public void WriteFile(string name, string text) { System.IO.File.WriteAllText(Path.Combine(Card, "\\SD\\" + name), text); }
+
         public HttpResponseMessage Send(HttpMethod method, string name, string body = null)
         {
             var request = new HttpRequestMessage(method, "http://127.0.0.1:" + Port + "/SD/" + name);
@@ -63,7 +65,11 @@ namespace Tests
             catch (Exception) { return ""; }
         }
 
-        public void Post(string body) { Send(HttpMethod.Post, "index.htm", body).Dispose(); }
+        public void Post(string body)
+        {
+            try { Send(HttpMethod.Post, "index.htm", body).Dispose(); }
+            catch (HttpRequestException) { }   // the program may end while it answers (restart)
+        }
 
         // bounded wait for what the program's own timers do
         public static bool WaitFor(Func<bool> done, int seconds)

@@ -196,7 +196,7 @@ namespace server
                     response.ContentType = "text/html";
                     string data;
                     if (strFilePath == "\\SD\\info.cas.home")
-                        data = RealTimeClock.GetTime().ToString("dd.MM.yyyy") + ";" + RealTimeClock.GetTime().ToString("hh:mm:ss") + ";END";
+                        data = RealTimeClock.GetTime().ToString("dd.MM.yyyy") + ";" + RealTimeClock.GetTime().ToString("HH:mm:ss") + ";END";
                     else
                         data = Microsoft.SPOT.Hardware.SystemInfo.Version.ToString() + ";" + new IPAddress(NetworkInterface.IPAddress).ToString()
                             + ";" + Microsoft.SPOT.Hardware.Battery.ReadVoltage().ToString()

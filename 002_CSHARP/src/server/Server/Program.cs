@@ -70,6 +70,9 @@ namespace server
                 blink = !blink;
                 BlikaciLed.Write(blink);
                 teplomery.NacistTeploty();
+                SdilenaData.adc = new byte[SdilenaData.i2cAdresy.Length];
+                for (int i = 0; i < SdilenaData.adc.Length; i++)
+                    SdilenaData.adc[i] = (byte)I2CR(SdilenaData.i2cAdresy[i]);
                 if (kroku >= 5)
                 {
                     kroku = 0;
