@@ -1,5 +1,5 @@
 // Stand-in for GHIElectronics.NETMF.System: Util's value-to-bytes helpers and InternalEvent,
-// which keeps the handlers of the board's native events by id.
+// which keeps the handlers of the board's native events by id and calls them when one is raised.
 using System.Collections.Generic;
 using Microsoft.SPOT.Hardware;
 
@@ -32,6 +32,15 @@ namespace GHIElectronics.NETMF.System
         {
             lock (handlers)
                 handlers[id] = handler;
+        }
+
+        // raised by the board's firmware (stubs/rlphost.c) when native code posts an event
+        internal static void Raise(uint id, uint data1, uint data2)
+        {
+            NativeEventHandler handler;
+            lock (handlers)
+                handlers.TryGetValue(id, out handler);
+            handler?.Invoke(data1, data2, global::System.DateTime.Now);
         }
     }
 }
