@@ -58,8 +58,13 @@ namespace Microsoft.SPOT.Hardware
         public InterruptPort(Cpu.Pin pin, bool glitchFilter, ResistorMode resistor, InterruptMode interrupt) : base(pin, glitchFilter, resistor)
         {
             string ms = Settings.Get("NETMF_IMPULSE_MS");
-            if (!string.IsNullOrEmpty(ms))
-                impulses = new Timer(o => OnInterrupt?.Invoke((uint)pin, 0, DateTime.Now), null, int.Parse(ms), int.Parse(ms));
+            if (string.IsNullOrEmpty(ms))
+                return;
+            // the meter's edges come exactly every period; each is stamped with the time it happened
+            int period = int.Parse(ms);
+            DateTime start = DateTime.Now;
+            long count = 0;
+            impulses = new Timer(o => { lock (this) OnInterrupt?.Invoke((uint)pin, 0, start.AddMilliseconds(period * ++count)); }, null, period, period);
         }
     }
 

@@ -31,6 +31,8 @@ namespace Tests
             Assert.Equal("40,1,2,3,4,5,6,7\r\n", controller.File("AdresySenzoru.home"));
             controller.Post("123;refresh");
             Assert.Equal("40,1,2,3,4,5,6,7\r\n40,9,8,7,6,5,4,3\r\n", controller.File("AdresySenzoru.home"));
+            // the thermometers read at the start are still read after the search
+            Assert.True(Controller.WaitFor(() => controller.Get("teploty.home") == "21.5;-3.25;END", 30));
         }
     }
 }

@@ -109,7 +109,6 @@ namespace server
         public void NcistAdresy()
         {
             byte[] i = new byte[8];
-            adresy.Clear();
 
             string adresAdd = "";
 
