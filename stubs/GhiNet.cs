@@ -135,7 +135,7 @@ namespace GHIElectronics.NETMF.Net.Sockets
     public enum AddressFamily { InterNetwork = 2 }
     public enum SocketType { Stream = 1, Dgram = 2 }
     public enum ProtocolType { Tcp = 6, Udp = 17 }
-    public enum SelectMode { SelectRead, SelectWrite, SelectError }
+    public enum SelectMode { SelectRead }
     public enum SocketFlags { None = 0 }
 
     public class Socket

@@ -11,18 +11,18 @@ namespace Microsoft.SPOT.Hardware
 
     public static class Cpu
     {
-        public enum Pin { GPIO_NONE = -1 }
+        public enum Pin { }
     }
 
     public static class SPI
     {
-        public enum SPI_module { SPI1, SPI2, SPI3 }
+        public enum SPI_module { SPI1 }
     }
 
     public class Port
     {
-        public enum ResistorMode { Disabled, PullDown, PullUp }
-        public enum InterruptMode { InterruptNone, InterruptEdgeLow, InterruptEdgeHigh, InterruptEdgeBoth, InterruptEdgeLevelHigh, InterruptEdgeLevelLow }
+        public enum ResistorMode { PullDown, PullUp }
+        public enum InterruptMode { InterruptEdgeLow }
 
         protected readonly Cpu.Pin pin;
 
