@@ -100,19 +100,16 @@ static uint32_t rlp_findsymbol(MonoArray *elf, MonoString *name, int32_t type) {
 
 static uint32_t rlp_procedure_address(MonoArray *elf, MonoString *name) { return find_symbol(elf, name, STT_FUNC); }
 
-static void rlp_zero(uint32_t start, uint32_t size)
+static char *loaded(void)
 {
     check_enabled();
     if (!base) fail("no image is loaded");
-    memset(base + start, 0, size);
+    return base;
 }
 
-static rlp_procedure procedure_at(uint32_t address)
-{
-    check_enabled();
-    if (!base) fail("no image is loaded");
-    return (rlp_procedure)(base + address);
-}
+static void rlp_zero(uint32_t start, uint32_t size) { memset(loaded() + start, 0, size); }
+
+static rlp_procedure procedure_at(uint32_t address) { return (rlp_procedure)(loaded() + address); }
 
 static int32_t rlp_invoke(uint32_t address)
 {

@@ -48,9 +48,12 @@ namespace Tests
             return ((IPEndPoint)socket.LocalEndPoint).Port;
         }
 
-        public string File(string name) { return System.IO.File.ReadAllText(Path.Combine(Card, "\\SD\\" + name)); }
+        // the device's path \SD\name on this host
+        public string CardPath(string name) { return Path.Combine(Card, "\\SD\\" + name); }
 
-        public void WriteFile(string name, string text) { System.IO.File.WriteAllText(Path.Combine(Card, "\\SD\\" + name), text); }
+        public string File(string name) { return System.IO.File.ReadAllText(CardPath(name)); }
+
+        public void WriteFile(string name, string text) { System.IO.File.WriteAllText(CardPath(name), text); }
 
         public HttpResponseMessage Send(HttpMethod method, string name, string body = null)
         {
