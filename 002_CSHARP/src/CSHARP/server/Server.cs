@@ -263,9 +263,9 @@ namespace server
             bool tabulka = (strRecieved.IndexOf("tabulka") != -1);
             bool i2c = (strRecieved.IndexOf("i2c") != -1);
 
-            if (vystupy)
+            if (vystupy && strRecieved.Split(';')[0] == heslo)
             {
-                //heslo neheslo, uložit data a aktualizovat fci
+                //heslo je OK, uložit data a aktualizovat fci
                 dataVystupy = strRecieved;
                 if (this.zmenaVystupu != null)
                     this.zmenaVystupu(strRecieved);
