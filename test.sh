@@ -4,9 +4,9 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet test home.slnx
-dotnet build 001_GHIElectronicsNETMFNative/example
-dotnet build 001_GHIElectronicsNETMFNative/tests
+dotnet build GHIElectronics.NETMF.Native/example
+dotnet build GHIElectronics.NETMF.Native/tests
 runner="$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-tests=001_GHIElectronicsNETMFNative/tests/bin/Debug/net48/RlpTests.dll
+tests=GHIElectronics.NETMF.Native/tests/bin/Debug/net48/RlpTests.dll
 stubs/bin/rlphost "$runner" "$tests" -noappdomain -trait enable=before
 stubs/bin/rlphost "$runner" "$tests" -noappdomain -notrait enable=before

@@ -22,9 +22,9 @@ namespace Tests
         public Controller(Action<Controller> prepareCard = null, string pinsHigh = "16,52")
         {
             string repo = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(repo, "002_CSHARP", "card")))
+            while (!Directory.Exists(Path.Combine(repo, "server", "card")))
                 repo = Path.GetDirectoryName(repo);
-            foreach (string file in Directory.GetFiles(Path.Combine(repo, "002_CSHARP", "card")))
+            foreach (string file in Directory.GetFiles(Path.Combine(repo, "server", "card")))
                 System.IO.File.Copy(file, Path.Combine(Card, Path.GetFileName(file)));
             prepareCard?.Invoke(this);
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "server.dll"))
