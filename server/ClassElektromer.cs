@@ -26,22 +26,22 @@ namespace server
 
 
         long ticks = 0;
-        byte i = 0;
+        byte citacImpulsu = 0;
 
         void impPin_OnInterrupt(uint data1, uint data2, DateTime time)
         {
             if (ticks != 0)
             {
-                prikonW = (int)(konstantaP * 10000000f / (int)(time.Ticks - ticks));
+                prikonW = (int)(konstantaP * TimeSpan.TicksPerSecond / (int)(time.Ticks - ticks));
             }
 
             ticks = time.Ticks;
-            if (i == 10)
+            if (citacImpulsu == 10)
             {
                 energieKWh += konstantaW;
-                i = 0;
+                citacImpulsu = 0;
             }
-            i++;
+            citacImpulsu++;
         }
 
 

@@ -91,7 +91,7 @@ namespace server
 
         private static void server_nacistAdresyTeplomeru()
         {
-            teplomery.NcistAdresy();
+            teplomery.NacistAdresy();
             Debug.GC(false);
         }
 
@@ -111,12 +111,11 @@ namespace server
         static byte kroku = 0;
         private static void server_zmenaVystupu(string data)
         {
-            string zprava = data;
-            string[] rozdelovac = zprava.Split(';');
+            string[] rozdelovac = data.Split(';');
             if (rozdelovac[0] == server.heslo)
             {
                 byte cyklus = 1;
-                bool neco = false;
+                bool stav = false;
                 try
                 {
                     while (rozdelovac[cyklus].IndexOf("vystupy") == -1)
@@ -124,10 +123,10 @@ namespace server
                         string[] rozdelovac2 = rozdelovac[cyklus].Split('=');
                         byte cislo = byte.Parse(rozdelovac2[0]);
                         if (rozdelovac2[1] == "1")
-                            neco = true;
+                            stav = true;
                         else if (rozdelovac2[1] == "0")
-                            neco = false;
-                        vystupyIO[cislo].Write(neco);
+                            stav = false;
+                        vystupyIO[cislo].Write(stav);
                         cyklus++;
                     }
                 }

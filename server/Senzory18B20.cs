@@ -106,23 +106,23 @@ namespace server
             return new String(charr, 0, index);
         }
 
-        public void NcistAdresy()
+        public void NacistAdresy()
         {
-            byte[] i = new byte[8];
+            byte[] adresa = new byte[8];
 
             string adresAdd = "";
 
             Debug.GC(false);
 
             ow.Search_Restart();
-            while (ow.Search_GetNextDevice(i))
+            while (ow.Search_GetNextDevice(adresa))
             {                
-                if (i[0] == 0x28) 
+                if (adresa[0] == 0x28) 
                 {
                     try
                     {
-                        bool pridat = false;
-                        adresAdd = Byte2String(i);
+                        bool jizUlozena = false;
+                        adresAdd = Byte2String(adresa);
 
                         using (StreamReader sr = new StreamReader("\\SD\\AdresySenzoru.home"))
                         {
@@ -133,26 +133,26 @@ namespace server
                             do
                             {
                                 line = ReadLineEx(sr);
-                                if (adresAdd == line) pridat = true;
+                                if (adresAdd == line) jizUlozena = true;
 
                             } while (line != null);
                         }
                         System.Threading.Thread.Sleep(10);
-                        if (!pridat && adresAdd.Length < 32)
+                        if (!jizUlozena && adresAdd.Length < 32)
                         {
                             byte[] d = Encoding.UTF8.GetBytes(adresAdd + "\r\n");
                             FileStream f = new FileStream("\\SD\\AdresySenzoru.home", FileMode.Append, FileAccess.Write, FileShare.None, 35);
                             f.Write(d, 0, d.Length);
                             f.Close();
                         }
-                        pridat = false;
+                        jizUlozena = false;
                     }
                     catch (Exception ex)
                     {
                         Debug.Print("chyba: Adresy ADD");
                     }
                 }
-                i = new byte[8];
+                adresa = new byte[8];
             }
         }
 
@@ -181,7 +181,7 @@ namespace server
                 finally
                 {
                     // Close the file.
-                    if (sr != null) ((IDisposable)sr).Dispose();
+                    if (sr != null) sr.Dispose();
                 }
             }
             catch (Exception ex)

@@ -140,7 +140,7 @@ namespace server
                 {
                     try
                     {
-                        response.StatusCode = (int)200;
+                        response.StatusCode = 200;
                         response.ContentType = "text/html";
                         string OdpovedTeploty = (String.Empty);
                         for (int i = 0; i < SdilenaData.teploty.Length; i++) {
@@ -158,16 +158,16 @@ namespace server
                 }
                 else if (strFilePath == "\\SD\\elektromer.home")
                 {
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
-                    string OdpovedTeploty = SdilenaData.energieKWh.ToString() + ';' + 
+                    string OdpovedElektromer = SdilenaData.energieKWh.ToString() + ';' + 
                          SdilenaData.prikonW.ToString() + ';' + Program.HDO() + ";END";
-                    response.ContentLength64 = OdpovedTeploty.Length;
-                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(OdpovedTeploty)), 0, OdpovedTeploty.Length);
+                    response.ContentLength64 = OdpovedElektromer.Length;
+                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(OdpovedElektromer)), 0, OdpovedElektromer.Length);
                 }
                 else if (strFilePath == "\\SD\\vystupy.home")
                 {
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
                     string data = "";
                     for (int i = 0; i < Program.vystupyIO.Length; i++) {
@@ -179,7 +179,7 @@ namespace server
                 }
                 else if (strFilePath == "\\SD\\vstupy.home")
                 {
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
                     string data = "";
                     for (int i = 0; i < Program.vstupyIO.Length; i++)
@@ -192,7 +192,7 @@ namespace server
                 }
                 else if (strFilePath == "\\SD\\info.cas.home" || strFilePath == "\\SD\\info.system.home")
                 {
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
                     string data;
                     if (strFilePath == "\\SD\\info.cas.home")
@@ -207,7 +207,7 @@ namespace server
                 }
                 else if (strFilePath == "\\SD\\data.home"){
                     //předání tabulky
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
                     string hodnoty = Tabulka2String();
                     response.ContentLength64 = hodnoty.Length;
@@ -215,33 +215,31 @@ namespace server
                 }
                 else if (strFilePath == "\\SD\\i2c")
                 {
-                    string vholdaNaStr = new string(new char[80]) /*80 = max delka vety*/;
-                    vholdaNaStr = "";
+                    string data = "";
 
                     for (byte i = 0; i < SdilenaData.i2cAdresy.Length; i++){
-                        vholdaNaStr += Program.I2CR(SdilenaData.i2cAdresy[i]) + ";";
+                        data += Program.I2CR(SdilenaData.i2cAdresy[i]) + ";";
                     }
 
-                    vholdaNaStr += "END";
+                    data += "END";
 
-                    response.StatusCode = (int)200;
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
-                    response.ContentLength64 = vholdaNaStr.Length;
-                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(vholdaNaStr)), 0, vholdaNaStr.Length);
+                    response.ContentLength64 = data.Length;
+                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(data)), 0, data.Length);
 
                 }
                 else if (strFilePath == "\\SD\\tabulka.home")
                 {   //předání tabulky
-                    string h = new string(new char[80]) /*80 = max delka vety*/;
-                    h = Tabulka2String();
-                    response.StatusCode = (int)200;
+                    string hodnoty = Tabulka2String();
+                    response.StatusCode = 200;
                     response.ContentType = "text/html";
-                    response.ContentLength64 = h.Length;
-                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(h)), 0, h.Length);
+                    response.ContentLength64 = hodnoty.Length;
+                    response.OutputStream.Write((System.Text.Encoding.UTF8.GetBytes(hodnoty)), 0, hodnoty.Length);
                 }
                 else
                 {
-                    response.StatusCode = (int)404;
+                    response.StatusCode = 404;
                     response.ContentType = "text/html";
                     response.OutputStream.WriteByte(0x0c);
                 }
@@ -395,7 +393,7 @@ namespace server
 
             FileStream fs = null;
             try{
-                response.StatusCode = (int)200;
+                response.StatusCode = 200;
 
                 byte[] bytes = new byte[2048];
                 fs = new FileStream(strFilePath, FileMode.Open, FileAccess.Read);
@@ -407,7 +405,7 @@ namespace server
                 while (len < Length)
                 {
                     long ilen = Length - len;
-                    ilen = ilen < 2048 ? ilen : (long)2048;
+                    ilen = ilen < 2048 ? ilen : 2048;
 
                     fs.Read(bytes, 0, (int)ilen);
                     response.OutputStream.Write(bytes, 0, (int)ilen);
@@ -461,7 +459,7 @@ namespace server
         public bool NTPTime(string TimeServer, int GmtOffset = 0)
         {
 
-            Socket s = null; ;
+            Socket s = null;
             try
             {
                 EndPoint e = new IPEndPoint(Dns.GetHostEntry(TimeServer).AddressList[0], 123);
