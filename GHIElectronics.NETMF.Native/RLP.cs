@@ -60,8 +60,8 @@ namespace GHIElectronics.NETMF.Native
 				this.address = address;
 			}
 
-			private	byte[][]	args			= new byte[8][];
-			private UInt32[]	argSize			= new UInt32[8];
+			private	byte[][]	args			= new byte[MAX_ARGS][];
+			private UInt32[]	argSize			= new UInt32[MAX_ARGS];
 
 			/// <summary>
 			/// Handles the arguments of the first 8 arguments
@@ -70,7 +70,6 @@ namespace GHIElectronics.NETMF.Native
 			private void ProcessArgs(params object[] argList)
 			{
 				Type thisType;
-				Boolean	valBool;
 				int i;
 
 				for(i = 0; i < argList.Length; ++i)
@@ -122,9 +121,7 @@ namespace GHIElectronics.NETMF.Native
 					}
 					else if (thisType == typeof(bool))
 					{
-						valBool	= (bool)argList[i];
-						args[i] = new byte[1];
-						args[i][0] = (byte)(valBool ? 1 : 0);
+						args[i] = new byte[1] { (byte)((bool)argList[i] ? 1 : 0) };
 
 					}
 					else if (thisType == typeof(float))
@@ -168,10 +165,7 @@ namespace GHIElectronics.NETMF.Native
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			public Int32 Invoke()
 			{
-				int result = 0;
-
-				result = Invoke_Helper(address);
-				return result;
+				return Invoke_Helper(address);
 			}
 
 			[MethodImpl(MethodImplOptions.Synchronized)]
